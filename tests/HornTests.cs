@@ -93,9 +93,9 @@ public class HornTests
     {
         StartGame();
         string texto = File.ReadAllText(configuracion);
+        Assert.Contains("[Colgar en gancho]", texto);
         foreach (string linea in new[] { "PosicionX = 0.07", "PosicionY = 0.18", "PosicionZ = -0.09", "GiroX = 0", "GiroY = 0", "GiroZ = -90" })
         {
-            Assert.Contains("[Colgar en gancho]", texto);
             Assert.Contains(linea, texto);
         }
         File.WriteAllText(configuracion, texto.Replace("PosicionY = 0.18", "PosicionY = 0.25"));
