@@ -75,10 +75,10 @@ namespace HornMod
 
             usando = true;
             // se acerca poco a poco hasta la boca
-            holdDistance = Mathf.Lerp(holdDistance, distanciaBoca, UnityEngine.Time.deltaTime * velocidad);
+            holdDistance = Mathf.Lerp(holdDistance, distanciaBoca, Time.deltaTime * velocidad);
             holdHeight = Mathf.Lerp(holdHeight, alturaBoca, Time.deltaTime * velocidad);
-            heldRotationOffset = Mathf.Lerp(heldRotationOffset, giroBoca, UnityEngine.Time.deltaTime * velocidad);
-            giroActual = Mathf.Lerp(giroActual, giroLateral, UnityEngine.Time.deltaTime * velocidad);
+            heldRotationOffset = Mathf.Lerp(heldRotationOffset, giroBoca, Time.deltaTime * velocidad);
+            giroActual = Mathf.Lerp(giroActual, giroLateral, Time.deltaTime * velocidad);
 
             // Pressing again during a fade brings the volume straight back to full.
             if (sonido != null && sonido.isPlaying) { sonido.volume = volumenOriginal; }
@@ -105,7 +105,7 @@ namespace HornMod
             {
                 // The rate is volumenOriginal / 0.12 per second, so full volume reaches silence in
                 // 0.12 s whatever its level. For example, 0.8 gives about 6.7 per second.
-                sonido.volume = Mathf.MoveTowards(sonido.volume, 0f, UnityEngine.Time.deltaTime * volumenOriginal / duracionFundido);
+                sonido.volume = Mathf.MoveTowards(sonido.volume, 0f, Time.deltaTime * volumenOriginal / duracionFundido);
                 if (sonido.volume <= 0.001f) { sonido.Stop(); sonido.volume = volumenOriginal; }
             }
 

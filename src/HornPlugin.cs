@@ -223,8 +223,8 @@ namespace HornMod
                 // cuando se cuelga en el gancho.
                 System.Reflection.MethodInfo metodo = tipo.GetMethod(
                     "AddAttachedOffset", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static);
-                UnityEngine.Vector3 desplazamiento = new UnityEngine.Vector3(colgPosX.Value, colgPosY.Value, colgPosZ.Value);
-                UnityEngine.Vector3 giro = new UnityEngine.Vector3(colgRotX.Value, colgRotY.Value, colgRotZ.Value);
+                Vector3 desplazamiento = new Vector3(colgPosX.Value, colgPosY.Value, colgPosZ.Value);
+                Vector3 giro = new Vector3(colgRotX.Value, colgRotY.Value, colgRotZ.Value);
 
                 if (metodo != null)
                 {
