@@ -163,10 +163,10 @@ namespace HornMod
             nuevoDirectorio[indiceFijo] = prefabCuerno;
             directorio.directory = nuevoDirectorio;
 
-            ShipItem[] nuevoPedido = new ShipItem[tam];
-            directorio.shipItems.CopyTo(nuevoPedido, 0);
-            nuevoPedido[indiceFijo] = item;
-            directorio.shipItems = nuevoPedido;
+            ShipItem[] nuevosObjetos = new ShipItem[tam];
+            directorio.shipItems.CopyTo(nuevosObjetos, 0);
+            nuevosObjetos[indiceFijo] = item;
+            directorio.shipItems = nuevosObjetos;
 
             // The save index must equal the slot the horn occupies in directory.
             salvado.prefabIndex = indiceFijo;
