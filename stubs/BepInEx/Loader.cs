@@ -60,11 +60,16 @@ namespace BepInEx.Configuration
     public class ConfigFile
     {
         private readonly string path;
-        public ConfigFile(string path) { this.path = Path.GetFullPath(path); }
+        private readonly List<string> lines;
+
+        public ConfigFile(string path)
+        {
+            this.path = Path.GetFullPath(path);
+            lines = File.Exists(this.path) ? File.ReadAllLines(this.path).ToList() : new List<string>();
+        }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            List<string> lines = File.Exists(path) ? File.ReadAllLines(path).ToList() : new List<string>();
             int last = lines.IndexOf("[" + section + "]");
             if (last < 0)
             {
