@@ -178,7 +178,7 @@ namespace UnityEngine
     // Host side: what the engine's own loop does each frame. Not part of the real engine's API.
     public static class EngineHost
     {
-        private static List<KeyValuePair<IEnumerator, double>> waiting = new List<KeyValuePair<IEnumerator, double>>();
+        private static readonly List<KeyValuePair<IEnumerator, double>> waiting = new List<KeyValuePair<IEnumerator, double>>();
 
         internal static void Resume(IEnumerator routine)
         {
@@ -193,8 +193,8 @@ namespace UnityEngine
         {
             Time.deltaTime = deltaTime;
             Time.gameTime += deltaTime;
-            var due = waiting.Where(r => r.Value <= Time.gameTime + 1e-6).ToList();
-            waiting = waiting.Except(due).ToList();
+            List<KeyValuePair<IEnumerator, double>> due = waiting.FindAll(r => r.Value <= Time.gameTime + 1e-6);
+            waiting.RemoveAll(due.Contains);
             due.ForEach(r => Resume(r.Key));
         }
 
